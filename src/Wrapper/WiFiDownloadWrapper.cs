@@ -581,12 +581,9 @@ namespace WiFiDownloadWrapper
                         }
                         else
                         {
-                            if(i==0)
+                            if(i==0 && Regex.IsMatch((mPreSavingContent + lines[i].Trim()), pattern))
                             {
-                                if(Regex.IsMatch((mPreSavingContent + lines[i].Trim()), pattern))
-                                {
-                                    PushDispatcherQueue(mPreSavingContent + lines[i].Trim());
-                                }
+                                PushDispatcherQueue(mPreSavingContent + lines[i].Trim());
                             }
                             else if(i==(lines.Length-1))
                             {

@@ -83,6 +83,12 @@ namespace WiFiDownloadWrapper.Tests
             Assert.Equal("Result=FAIL|SWDL_SN=SN3|More=disconnected", Call(slot1, "wait_for_device", "Slot001"));
             Assert.Equal("Result=FAIL", Call(slot1, "swdl_result", "Slot001"));
 
+            // a line that reaches the log in two writes is joined
+            File.AppendAllText(log, "{\"type\":\"start\",\"cmsg\":{\"dsn\":\"SN4\",");
+            Thread.Sleep(500);
+            File.AppendAllText(log, "\"state\":\"init\"}}\n");
+            Assert.Equal("Result=PASS|SWDL_SN=SN4", Call(slot1, "wait_for_device", "Slot001"));
+
             // Debug=on: per-slot, dispatcher and file logs beside the DLL
             Assert.All(debugLogs, debugLog => Assert.True(File.Exists(debugLog), debugLog));
             Directory.Delete(toolDir, true);

@@ -635,6 +635,7 @@ namespace WiFiDownloadWrapper
                 }
                 Thread dispatchThread = new Thread(new ThreadStart(DispatcherMsg2SlotQueue));// like java Runnable interface
                 dispatchThread.Priority = ThreadPriority.AboveNormal;
+                dispatchThread.IsBackground = true;
                 dispatchThread.Start();
                 return true;
             }

@@ -45,7 +45,7 @@ namespace WiFiDownloadWrapper
                 }
                 Call(wrapper, "Function=swdl_result|SlotName=" + slotName);
 
-                // the wrapper's dispatcher thread never stops by itself
+                // the slot threads wait for devices until the process ends
                 if (Interlocked.Increment(ref mDoneNumber) == mDeviceNumber)
                 {
                     Environment.Exit(0);

@@ -555,11 +555,11 @@ namespace WiFiDownloadWrapper
         private static void OnChanged(object source, FileSystemEventArgs e)
         {
             string fileName = e.FullPath;
-            byte[] bBuffers = new byte[5 * 1024];
             long iReadpos = 0;
             FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            byte[] bBuffers = new byte[Math.Max(5 * 1024, stream.Length - mReadFileIndex)];
             stream.Seek(mReadFileIndex, SeekOrigin.Begin);
-            iReadpos = stream.Read(bBuffers, 0, 5 * 1024);
+            iReadpos = stream.Read(bBuffers, 0, bBuffers.Length);
             stream.Close();
             if (iReadpos > 0)
             {

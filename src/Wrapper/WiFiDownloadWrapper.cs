@@ -329,12 +329,7 @@ namespace WiFiDownloadWrapper
                 bool bIsEmptyQueue;
                 lock (mSlotQueueInfo[slotIdx].mLock)
                 {
-                    int bIsEmptyQueue_1;
-                    if (mSlotQueueInfo[slotIdx].mSlotQueue.GetLength() != 0)
-                        bIsEmptyQueue_1 = 0;
-                    else
-                        bIsEmptyQueue_1 = 1;
-                    bIsEmptyQueue = bIsEmptyQueue_1 != 0;
+                    bIsEmptyQueue = mSlotQueueInfo[slotIdx].mSlotQueue.GetLength() == 0;
                 }
 
                 return bIsEmptyQueue;

@@ -485,7 +485,7 @@ namespace WiFiDownloadWrapper
                        .ToArray());
                 if (args.Has("-i"))
                 {
-                   appToolLog = (string)args.Get("-i").Next;
+                   appToolLog = args.Get("-i").Next;
                    appToolLog= appToolLog.Replace("\"", "");
                 }
 
@@ -496,7 +496,7 @@ namespace WiFiDownloadWrapper
 
                 if (args.Has("-u"))
                 {
-                    int iIndex = int.Parse((string)args.Get("-u").Next);
+                    int iIndex = int.Parse(args.Get("-u").Next);
                 }
 
                 if (Path.IsPathRooted(appPathName))

@@ -552,7 +552,7 @@ namespace WiFiDownloadWrapper
             string fileName = e.FullPath;
             long iReadpos = 0;
             FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            byte[] bBuffers = new byte[Math.Max(5 * 1024, stream.Length - mReadFileIndex)];
+            byte[] bBuffers = new byte[Math.Max(Common.READ_MAX_FILE_SIZE, stream.Length - mReadFileIndex)];
             stream.Seek(mReadFileIndex, SeekOrigin.Begin);
             iReadpos = stream.Read(bBuffers, 0, bBuffers.Length);
             stream.Close();

@@ -118,7 +118,7 @@ namespace WiFiDownloadWrapper
         private static Process mProcess = null;
         private static FileListener mfileListener = null;
         private static long mReadFileIndex = 0;
-        private static object mLockObjecLogtRead = new object();
+        private static object mLockObjectLogRead = new object();
         private static string mPreSavingContent = "";
         private static LinkedQueue<string> mDispatchedQueue = new LinkedQueue<string>();
         private static List<SlotQueueInfo> mSlotQueueInfo = new List<SlotQueueInfo>();
@@ -594,7 +594,7 @@ namespace WiFiDownloadWrapper
 
         private static void PushDispatcherQueue(string content)
         {
-            lock (mLockObjecLogtRead)
+            lock (mLockObjectLogRead)
             {
                 mDispatchedQueue.Enqueue(content);
             }
@@ -602,7 +602,7 @@ namespace WiFiDownloadWrapper
 
         private static string PopDispatcherQueue()
         {
-            lock (mLockObjecLogtRead)
+            lock (mLockObjectLogRead)
             {
                 return mDispatchedQueue.Dqueue();
             }

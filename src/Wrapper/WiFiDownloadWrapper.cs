@@ -29,7 +29,7 @@ namespace WiFiDownloadWrapper
         {
             SetThreadExecutionState(ExecutionState.Continuous | ExecutionState.SystemRequired | (keepDisplayOn ? ExecutionState.DisplayRequired : ExecutionState.SystemRequired));
         }
-        private string mbSlotName = "";
+        private string mstrSlotName = "";
         private int mSlotIndex;
         public string AME_Function(string paramsIn)
         {
@@ -38,8 +38,8 @@ namespace WiFiDownloadWrapper
             try
             {
                 string currFuncName = Common.GetParamterByKey(paramsIn, "Function");
-                mbSlotName = Common.GetParamterByKey(paramsIn, "SlotName");
-                mSlotIndex = Common.GetSlotIndex(mbSlotName) - 1;
+                mstrSlotName = Common.GetParamterByKey(paramsIn, "SlotName");
+                mSlotIndex = Common.GetSlotIndex(mstrSlotName) - 1;
                 switch (currFuncName.Trim().ToLower())
                 {
                     case "start_app":

@@ -24,7 +24,7 @@ namespace WiFiDownloadWrapper.Tests
                 wrapper.AME_Function("Function=wait_for_device|SlotName=SlotA01"));
         }
 
-        // the README's start, with a tool that is not there: start_app fails after the dispatcher starts
+        // the README's command, with a tool that is not there: start_app fails after the dispatcher starts
         [Fact]
         public void HostEndsWhenTheToolFailsToStart()
         {
